@@ -84,7 +84,7 @@ namespace VelteRel
                 string serialNumber = getMotherboardSerialNumber();
 
                 BradeLiaToken tempBradeLiaToken = VelteRel.BradeLiaToken.Create(Token);
-                string tempToken = username.Equals(tempBradeLiaToken?.UserData?.UserName, StringComparison.InvariantCultureIgnoreCase) ? Token : "";
+                string tempToken = username.Equals(tempBradeLiaToken?.UserData?.UserName, StringComparison.InvariantCultureIgnoreCase) && !(tempBradeLiaToken.Expiration < DateTimeOffset.UtcNow.ToUnixTimeSeconds()) ? Token : "";
 
                 Client = authenticate(username, password, processorId, serialNumber, loginData.Serialize(), tempToken, out string newToken, out bool authenticated, urlOverride);
 
@@ -97,7 +97,7 @@ namespace VelteRel
 
                 Token = newToken;
             }
-            catch (Exception) { }
+            catch (Exception) { Client = null; Token = null; BradeLiaToken = null; }
         }
 
         private static RestClient authenticate(string username, string password, string processorID, string serialNumber, string loginData, string token, out string newToken, out bool authenticated, string urlOverride)
@@ -188,10 +188,11 @@ namespace VelteRel
 
             //Create an object with the WMI class name 
             //all its available properties can be found at http://msdn.microsoft.com/en-us/library/aa394373(v=vs.85).aspx 
-            ManagementObjectSearcher searcher = new ManagementObjectSearcher("root\\CIMV2", "SELECT * FROM Win32_Processor");
+            using (ManagementObjectSearcher searcher = new ManagementObjectSearcher("root\\CIMV2", "SELECT * FROM Win32_Processor"))
             //and produce a list of objects from the query 
-            foreach (ManagementObject queryObj in searcher.Get())
-                pc = queryObj["ProcessorId"].ToString();
+            using (ManagementObjectCollection queryObjects = searcher.Get())
+                foreach (ManagementObject queryObj in queryObjects)
+                    pc = queryObj["ProcessorId"]?.ToString();
 
             return pc;
         }
@@ -202,10 +203,11 @@ namespace VelteRel
 
             //Create an object with the WMI class name 
             //all its available properties can be found at http://msdn.microsoft.com/en-us/library/aa394485.aspx 
-            ManagementObjectSearcher searcher = new ManagementObjectSearcher("root\\CIMV2", "SELECT * FROM Win32_Baseboard");
+            using (ManagementObjectSearcher searcher = new ManagementObjectSearcher("root\\CIMV2", "SELECT * FROM Win32_Baseboard"))
             //and produce a list of objects from the query 
-            foreach (ManagementObject queryObj in searcher.Get())
-                pc = queryObj["SerialNumber"].ToString();
+            using (ManagementObjectCollection queryObjects = searcher.Get())
+                foreach (ManagementObject queryObj in queryObjects)
+                    pc = queryObj["SerialNumber"]?.ToString();
 
             return pc;
         }

@@ -63,6 +63,13 @@ namespace Security.Tests
             Assert.True(Authentication.IsBIMProUser);
             Assert.True(Authentication.IsHangerWorksUser);
             Assert.Equal(HttpStatusCode.OK, Authentication.Client.Execute(new RestRequest("/api/users/7?processor_id=p&serial_number=s")).StatusCode);
+
+            // a board that reports no serial number still asks the server
+            System.Management.ManagementObjectSearcher.BaseboardSerialNumber = null;
+            try { Authentication.Authenticate("max@testing.example", "pw8", "Tests", "1.0", _fixture.Url); }
+            finally { System.Management.ManagementObjectSearcher.BaseboardSerialNumber = Environment.MachineName; }
+
+            Assert.Matches(@"GET \S+/api/auth/user\?processor_id=\w+&serial_number= \d+", _fixture.Log.ToString());
         }
 
         [Fact]
@@ -80,6 +87,7 @@ namespace Security.Tests
             Assert.Equal("1", Authentication.ZohoContactId);
             Assert.False(Authentication.IsBIMProUser);
             Assert.False(Authentication.IsHangerWorksUser);
+            Assert.Null(Authentication.Client);
         }
 
         [Fact]

@@ -1,14 +1,17 @@
 // Stand-in for Windows' WMI (System.Management), which this machine lacks: Mono's System.Management throws
 // NotImplementedException. It answers "SELECT * FROM <class>" for the two classes that src/Authentication.cs reads,
-// with one object read from this machine. Used off Windows only (see src/Security.csproj).
+// with one object read from this machine. Used off Windows only (see src/Security.csproj). A test may set
+// BaseboardSerialNumber to null, as a board that reports no serial number does.
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 
 namespace System.Management
 {
-    public class ManagementObjectSearcher
+    public class ManagementObjectSearcher : IDisposable
     {
+        public static string BaseboardSerialNumber = Environment.MachineName;
+
         private readonly string _className;
 
         public ManagementObjectSearcher(string scope, string query)
@@ -26,14 +29,16 @@ namespace System.Management
             }
             else if (_className.Equals("Win32_Baseboard", StringComparison.OrdinalIgnoreCase))
             {
-                objects.Add(new ManagementObject("SerialNumber", Environment.MachineName));
+                objects.Add(new ManagementObject("SerialNumber", BaseboardSerialNumber));
             }
 
             return new ManagementObjectCollection(objects);
         }
+
+        public void Dispose() { }
     }
 
-    public class ManagementObjectCollection : IEnumerable
+    public class ManagementObjectCollection : IEnumerable, IDisposable
     {
         private readonly List<ManagementObject> _objects;
 
@@ -46,6 +51,8 @@ namespace System.Management
         {
             return _objects.GetEnumerator();
         }
+
+        public void Dispose() { }
     }
 
     public class ManagementObject
