@@ -184,7 +184,7 @@ namespace VelteRel
 
         private static string getProcessorID()
         {
-            string pc = string.Empty;
+            string processorId = string.Empty;
 
             //Create an object with the WMI class name 
             //all its available properties can be found at http://msdn.microsoft.com/en-us/library/aa394373(v=vs.85).aspx 
@@ -192,14 +192,14 @@ namespace VelteRel
             //and produce a list of objects from the query 
             using (ManagementObjectCollection queryObjects = searcher.Get())
                 foreach (ManagementObject queryObj in queryObjects)
-                    pc = queryObj["ProcessorId"]?.ToString();
+                    processorId = queryObj["ProcessorId"]?.ToString();
 
-            return pc;
+            return processorId;
         }
 
         private static string getMotherboardSerialNumber()
         {
-            string pc = string.Empty;
+            string serialNumber = string.Empty;
 
             //Create an object with the WMI class name 
             //all its available properties can be found at http://msdn.microsoft.com/en-us/library/aa394485.aspx 
@@ -207,9 +207,9 @@ namespace VelteRel
             //and produce a list of objects from the query 
             using (ManagementObjectCollection queryObjects = searcher.Get())
                 foreach (ManagementObject queryObj in queryObjects)
-                    pc = queryObj["SerialNumber"]?.ToString();
+                    serialNumber = queryObj["SerialNumber"]?.ToString();
 
-            return pc;
+            return serialNumber;
         }
 
         internal static string readToken(string jwt)
