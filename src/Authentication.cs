@@ -55,9 +55,7 @@ namespace VelteRel
 
         private static string getNewURL(string username)
         {
-            string url = string.Empty;
-
-            url = "https://api.service.example";
+            string url = "https://api.service.example";
 
             if (username.Trim().EndsWith("@testing.example", StringComparison.InvariantCultureIgnoreCase))
             {
@@ -109,7 +107,7 @@ namespace VelteRel
 
             RestClient client;
 
-            string url = string.IsNullOrWhiteSpace(urlOverride) == true ? getNewURL(username) : urlOverride;
+            string url = string.IsNullOrWhiteSpace(urlOverride) ? getNewURL(username) : urlOverride;
 
             if (_debuggingLogin)
             {

@@ -34,9 +34,7 @@ namespace VelteRel
 
         private static string GetNewURL()
         {
-            string url = string.Empty;
-
-            url = "https://api.service.example";
+            string url = "https://api.service.example";
 
             if (Username.Trim().EndsWith("@testing.example", StringComparison.InvariantCultureIgnoreCase))
             {
